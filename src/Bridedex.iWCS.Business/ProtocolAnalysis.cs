@@ -9,6 +9,7 @@ using MongoDB.Driver;
 using MongoDB.Driver.Builders;
 using Bridedex.iWCS.Interface;
 using Bridedex.iWCS.Factroy;
+using ServiceStack;
 using ServiceStack.Text;
 namespace Bridedex.iWCS.Business
 {
@@ -117,7 +118,7 @@ namespace Bridedex.iWCS.Business
                                 {
                                     object objAGV = _AGVHAO._WebServiceInstance.Invoke("CancelOrder", new object[] { parameterAGV });
                                     string reDesc = string.Empty;
-                                    se.code = AGVWebService.AGVHelper.Instance.AGVXmlResult(objAGV.ToString(), ref reDesc);
+                                    se.code = AGVWebService.AGVHelper.Instance.AGVXmlResult(objAGV.ToString(), out reDesc);
                                     if (se.code == 60050||se.code==0)//60050是AGV反馈任务不存在，也需要调用AMS动作完成；
                                     {
                                         _TN_I_TASK_DTL_ACTION.CN_N_ACTION_CODE = 7;
@@ -198,7 +199,7 @@ namespace Bridedex.iWCS.Business
                                 {
                                     object objAGV = _AGVHAO._WebServiceInstance.Invoke("CancelOrder", new object[] { parameterAGV });
                                     string reDesc = string.Empty;
-                                    se.code = AGVWebService.AGVHelper.Instance.AGVXmlResult(objAGV.ToString(), ref reDesc);
+                                    se.code = AGVWebService.AGVHelper.Instance.AGVXmlResult(objAGV.ToString(), out reDesc);
                                     se.Data = reDesc;
                                     CMMLog.Info("强制完成任务指令发送;参数=" + parameterAGV + ";AGV反馈结果=" + reDesc);
                                     CMMLog.Info("AGVExCompleteTask==3333333333333");

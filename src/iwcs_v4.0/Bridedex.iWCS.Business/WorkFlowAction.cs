@@ -105,7 +105,7 @@ namespace Bridedex.iWCS.Business
             var umq = Update.Set("CN_N_ACTIVITY_NOTE", 1);
 
             var flag1 = MongoDBSingleton.Instance.Update<TN_I_TASK_DTL_ACTION>(nextmq, umq, UpdateFlags.None);
-            var flag2 = MongoDBSingleton.Instance.Update<TN_I_TASK_DTL_ACTION>(currmq, cmq, UpdateFlags.None);
+            var flag2 = MongoDBSingleton.Instance.Update<TN_I_TASK_DTL_ACTION>(currmq, cmq, UpdateFlags.Multi);
             return flag1 && flag2;
         }
 
