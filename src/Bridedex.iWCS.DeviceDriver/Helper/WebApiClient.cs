@@ -14,8 +14,7 @@ namespace Bridedex.iWCS.DeviceDriver.Helper
 
         public string GetWebRequest(string url, string data, string contentType)
         {
-            StringContent content = new StringContent(data, Encoding.UTF8);
-            content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(contentType);
+            StringContent content = new StringContent(data, Encoding.UTF8, contentType);
             return httpClient.PostAsync(url, content).GetAwaiter().GetResult().Content.ReadAsStringAsync().GetAwaiter().GetResult();
         }
 
