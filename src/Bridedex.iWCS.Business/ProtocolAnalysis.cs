@@ -307,7 +307,7 @@ namespace Bridedex.iWCS.Business
             {
                 if (parameters != "")
                 {
-                    _TN_AGV = parameters.FromJson<Model.H883.TN_AGV>();
+                    Model.H883.TN_AGV _TN_AGV = parameters.FromJson<Model.H883.TN_AGV>();
                     Console.WriteLine("AGVReceiveAnalysisAsynEvent  task=" + _TN_AGV.TN_S_AGV_TASKNO + "  sub=" + _TN_AGV.TN_S_AGV_SUBFLOWNO);
                     if (_TN_AGV.TN_S_AGV_SUBFLOWNO == "")
                     {

@@ -65,7 +65,7 @@ namespace Bridedex.iWCS.Business
                 model.CN_CommandText = msg;
                 model.ErrMsg = errMsg;
                 model.StackInfo = orderNo;
-                model.CN_StackTime = DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss ffff");
+                model.CN_StackTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ffff");
                 model.CommandType = commandType;
                 model.CN_EquipmentID = "AGV";
                 model.ExecNumber = 0;
@@ -88,7 +88,7 @@ namespace Bridedex.iWCS.Business
                 model.CN_CommandText = commandText;
                 model.ErrMsg = "没有发现PLC连接成功";
                 model.StackInfo = taskNo + "#" + serialNumber;
-                model.CN_StackTime =DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss ffff");
+                model.CN_StackTime =DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ffff");
                 model.CommandType = commandType;
                 model.CN_EquipmentID = "PLC";
                 model.CN_IP = plcHAO.IPAddress;

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Bridedex.iWCS.Business;
 using Bridedex.iWCS.DeviceDriver;
@@ -13,6 +14,14 @@ namespace Bridedex.iWCS.Tests
     public class CommandQueueTests
     {
         private readonly CommandEq commandEq = new CommandEq();
+
+        /// <summary>
+        /// The stack time is read back as the 24-hour time it was stored at.
+        /// </summary>
+        private static bool IsNow(string stackTime)
+        {
+            return (DateTime.Now - DateTime.ParseExact(stackTime, "yyyy-MM-dd HH:mm:ss ffff", null)).Duration() < TimeSpan.FromMinutes(1);
+        }
 
         [Fact]
         public void WMSCommandIsRecordedInBothForms()
@@ -30,7 +39,8 @@ namespace Bridedex.iWCS.Tests
             string taskNo = TestData.NewTask(0);
             Assert.True(commandEq.AddAGVCommandEq("<Req/>", "CALLADDAGV", "failed", taskNo, "1"));
             Assert.False(commandEq.AddAGVCommandEq("<Req/>", "CALLADDAGV", "failed", taskNo, "2"));
-            Assert.Single(MongoDBSingleton.Instance.Find<TN_MID_PLC_COMMANDEQ>(Query.EQ("CN_TASK_NO", taskNo), "TN_MID_PLC_COMMANDEQ"));
+            TN_MID_PLC_COMMANDEQ record = Assert.Single(MongoDBSingleton.Instance.Find<TN_MID_PLC_COMMANDEQ>(Query.EQ("CN_TASK_NO", taskNo), "TN_MID_PLC_COMMANDEQ"));
+            Assert.True(IsNow(record.CN_StackTime));
         }
 
         [Fact]
@@ -39,6 +49,7 @@ namespace Bridedex.iWCS.Tests
             Assert.True(commandEq.AddPLCCommandEq("<plc/>", "WRITE", "T-PLC", 5));
             TN_MID_PLC_COMMANDEQ model = MongoDBSingleton.Instance.FindOne<TN_MID_PLC_COMMANDEQ>(Query.EQ("StackInfo", "T-PLC#5"));
             Assert.Equal(new[] { "PLC", "127.0.0.1", "9003" }, new[] { model.CN_EquipmentID, model.CN_IP, model.CN_Port });
+            Assert.True(IsNow(model.CN_StackTime));
 
             List<HardwareAccessObject> devices = HardwareAccessHelper.Instance.PLCHAOList;
             HardwareAccessObject plc = HardwareAccessHelper.Instance.GetEquipmentsHAO("PLC1");

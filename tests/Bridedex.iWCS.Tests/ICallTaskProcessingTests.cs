@@ -89,14 +89,36 @@ namespace Bridedex.iWCS.Tests
             Assert.Equal("AGV", record.CN_EquipmentID);
         }
 
+        [Fact]
+        public void AnyAGVErrorCodeIsAFailure()
+        {
+            string taskNo = TestData.NewTask(1);
+            HardwareAccessObject agvHost = HardwareAccessHelper.Instance.GetEquipmentsHAO("1");
+            string url = agvHost._WebServiceInstance.Url;
+            agvHost._WebServiceInstance.Url = RefusingAGVHost.StartOnce();
+            try
+            {
+                Assert.False(callTask.AddNewOrder(TestData.Task(taskNo)));
+                Assert.False(callTask.CallStartTask(taskNo, "1", "3", "执行中", "F7"));
+            }
+            finally
+            {
+                agvHost._WebServiceInstance.Url = url;
+            }
+            Assert.Equal(new[] { "未执行", "未执行" }, new[] { TestData.Task(taskNo).CN_S_STATUS, TestData.SubTask(taskNo, 1).CN_S_STATUS });
+            Assert.False(WorkFlowAction.ExistsTrackLogs(taskNo, 1, 0));
+            Assert.Single(MongoDBSingleton.Instance.Find<TN_MID_PLC_COMMANDEQ>(Query.EQ("CN_TASK_NO", taskNo), "TN_MID_PLC_COMMANDEQ"));
+        }
+
         [Theory]
-        [InlineData("工序模式", "未执行")]
-        [InlineData("独占模式", "已推送")]
-        public void DoToAGVTaskStartsAutomatically(string model, string secondStatus)
+        [InlineData("工序模式", "未执行", false)]
+        [InlineData("独占模式", "已推送", true)]
+        public void DoToAGVTaskStartsAutomatically(string model, string secondStatus, bool secondSent)
         {
             string taskNo = TestData.NewTask(2, model);
             Assert.True(callTask.DoToAGVTask(TestData.Task(taskNo)));
-            Assert.True(TestData.AtHost(taskNo + "_1") && TestData.AtHost(taskNo + "_2"));
+            Assert.True(TestData.AtHost(taskNo + "_1"));
+            Assert.Equal(secondSent, TestData.AtHost(taskNo + "_2"));
             Assert.Equal("已推送", TestData.Task(taskNo).CN_S_STATUS);
             Assert.Equal("已推送", TestData.SubTask(taskNo, 1).CN_S_STATUS);
             Assert.Equal(secondStatus, TestData.SubTask(taskNo, 2).CN_S_STATUS);
@@ -217,6 +239,7 @@ namespace Bridedex.iWCS.Tests
             Assert.True(callTask.CallCompleteTask(taskNo, "1", "5", "已完成", "F7"));
             Assert.Equal("已完成", TestData.SubTask(taskNo, 1).CN_S_STATUS);
             Assert.True(TestData.AtHost(taskNo + "_2"));
+            Assert.False(TestData.AtHost(taskNo + "_1"));
 
             Assert.True(callTask.CallCompleteTask(taskNo, "2", "5", "已完成", "F7"));
             Assert.Null(TestData.Task(taskNo));

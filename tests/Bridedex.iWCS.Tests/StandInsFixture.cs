@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using Bridedex.iWCS.Business;
 using Bridedex.iWCS.MData;
 using Bridedex.iWCS.Model;
@@ -25,6 +26,33 @@ namespace Bridedex.iWCS.Tests
     [CollectionDefinition("StandIns")]
     public class StandInsCollection : ICollectionFixture<StandInsFixture>
     {
+    }
+
+    /// <summary>
+    /// An AGV host that refuses every order with an error code other than 604.
+    /// </summary>
+    public class RefusingAGVHost : HttpStandIn
+    {
+        private static RefusingAGVHost host;
+
+        private RefusingAGVHost() : base("http://127.0.0.1:9011/")
+        {
+        }
+
+        public static string StartOnce()
+        {
+            if (host == null)
+            {
+                host = new RefusingAGVHost();
+                host.Start();
+            }
+            return "http://127.0.0.1:9011/AGVService";
+        }
+
+        protected override string Answer(HttpListenerRequest request, string body)
+        {
+            return "<Res ErrCode='1001' ErrInfo='refused' />";
+        }
     }
 
     public static class TestData

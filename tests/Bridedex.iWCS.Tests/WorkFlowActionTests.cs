@@ -38,6 +38,7 @@ namespace Bridedex.iWCS.Tests
         public void ActivityIsHandedOverNodeByNode()
         {
             string taskNo = NewFlow("");
+            Assert.False(WorkFlowAction.GoToNextNextSetActivityNode(taskNo, 1));
             Assert.True(WorkFlowAction.SetCurrActionWithActivityNode(taskNo, 1));
             Assert.Equal(101, WorkFlowAction.GetCurrActivityNode(taskNo, 1).CN_N_ACTION_CODE);
 

@@ -139,7 +139,7 @@ namespace Bridedex.iWCS.Business
                             string errorMsg = string.Empty;
                             ret = AGVHelper.Instance.AGVXmlResult((string)webResult, out errorMsg);
                             CMMLog.Info("[ICallTaskProcessing-AddNewOrder]WCS To AGV下达任务状态=" + ret + "！下达数据=" + sb.ToString());
-                            if (ret == 604 || ret == 99999)
+                            if (ret != 0)
                             {
                                 //写下达命令出错表.
                                 if (isWriteLog)
@@ -468,7 +468,7 @@ namespace Bridedex.iWCS.Business
                         string message = string.Empty;
                         ret = AGVHelper.Instance.AGVXmlResult((string)result, out message);
                         CMMLog.Info("WCS To AGV下达任务状态=" + ret + "！下达数据=" + sb.ToString());
-                        if (ret == 604 || ret == 99999)
+                        if (ret != 0)
                         {
                         }
                         else
@@ -525,6 +525,11 @@ namespace Bridedex.iWCS.Business
                     {
                         //通知AGV运输
                         IMongoQuery query = Query.EQ("CN_S_TASK_NO", mainTask.CN_S_TASK_NO);
+                        if (mainTask.CN_S_TASK_MODEL != "独占模式")
+                        {
+                            //只有独占模式一次下达全部子任务，其余只下达当前子任务
+                            query = Query.And(query, Query.EQ("CN_N_ORDER", subItem.CN_N_ORDER));
+                        }
                         List<TN_I_TASK_DTL> list = FindSubTask(query);
                         foreach (TN_I_TASK_DTL item in list.OrderBy(p => p.CN_N_ORDER))
                         {

@@ -84,7 +84,7 @@ namespace Bridedex.iWCS.Business
         {
             var current = GetCurrActivityNode(taskNo, orderNo);
 
-            return NextSetActivityNode(current);
+            return current != null && NextSetActivityNode(current);
         }
 
         /// <summary>
