@@ -112,7 +112,7 @@ namespace Bridedex.iWCS.Business
             sum = list.Count;
             foreach (TN_I_TASK_DTL item in list)
             {
-                TN_I_TASK_DTL_ACTION actionModel = WorkFlowAction.GetActionNode(item.CN_S_TASK_NO, item.CN_N_ORDER, 0);
+                TN_I_TASK_DTL_ACTION actionModel = WorkFlowAction.GetActionNode(item.CN_S_TASK_NO, item.CN_N_ORDER, (int)TaskFlowAction.NoneAction);
                 if (actionModel != null)
                 {
                     int ret = 0;

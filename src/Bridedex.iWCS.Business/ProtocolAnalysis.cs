@@ -91,7 +91,7 @@ namespace Bridedex.iWCS.Business
                     IMongoQuery mq = Query.EQ("CN_S_TASK_NO", _TN_AGV.TN_S_AGV_TASKNO);
                     iCallTask.UpdateTask(_TN_AGV.TN_S_AGV_TASKNO, "删除中");
                     TN_I_TASK_DTL_ACTION _TN_I_TASK_DTL_ACTION = new TN_I_TASK_DTL_ACTION();
-                    _TN_I_TASK_DTL_ACTION.CN_N_ACTION_CODE = 7;
+                    _TN_I_TASK_DTL_ACTION.CN_N_ACTION_CODE = (int)TaskFlowAction.TaskCancelReq;
                     _TN_I_TASK_DTL_ACTION.CN_S_TASK_NO = _TN_AGV.TN_S_AGV_TASKNO;
                     _TN_I_TASK_DTL_ACTION.CN_N_ORDER = 0;
 
@@ -103,7 +103,7 @@ namespace Bridedex.iWCS.Business
                     foreach (TN_I_TASK_DTL _TN_I_TASK_DTL in taskDTLList)
                     {
                       
-                        TN_I_TASK_DTL_ACTION task_DTL_ACTION = WorkFlowAction.GetActionNode(_TN_I_TASK_DTL.CN_S_TASK_NO, _TN_I_TASK_DTL.CN_N_ORDER, 0);
+                        TN_I_TASK_DTL_ACTION task_DTL_ACTION = WorkFlowAction.GetActionNode(_TN_I_TASK_DTL.CN_S_TASK_NO, _TN_I_TASK_DTL.CN_N_ORDER, (int)TaskFlowAction.NoneAction);
                         if (task_DTL_ACTION!=null&& task_DTL_ACTION.CN_S_PROGRAM_TYPE == "AGV")
                         {
                             string parameterAGV = "<Req><Order No='" + _TN_I_TASK_DTL.CN_S_TASK_NO + "_" + _TN_I_TASK_DTL.CN_N_ORDER + "' IKey='' IsForce='1' /></Req>";  
@@ -121,7 +121,7 @@ namespace Bridedex.iWCS.Business
                                     se.code = AGVWebService.AGVHelper.Instance.AGVXmlResult(objAGV.ToString(), out reDesc);
                                     if (se.code == 60050||se.code==0)//60050是AGV反馈任务不存在，也需要调用AMS动作完成；
                                     {
-                                        _TN_I_TASK_DTL_ACTION.CN_N_ACTION_CODE = 7;
+                                        _TN_I_TASK_DTL_ACTION.CN_N_ACTION_CODE = (int)TaskFlowAction.TaskCancelReq;
                                         _IProtocolAnalysis.workflowToDeviceDriver(_TN_I_TASK_DTL_ACTION);
                                     }
                                     se.Data = reDesc;
@@ -175,7 +175,7 @@ namespace Bridedex.iWCS.Business
                     IMongoQuery mq = Query.EQ("CN_S_TASK_NO", _TN_AGV.TN_S_AGV_TASKNO);
                     iCallTask.UpdateTask(_TN_AGV.TN_S_AGV_TASKNO, "强制完成中");
                     TN_I_TASK_DTL_ACTION _TN_I_TASK_DTL_ACTION = new TN_I_TASK_DTL_ACTION();
-                    _TN_I_TASK_DTL_ACTION.CN_N_ACTION_CODE = 1022;
+                    _TN_I_TASK_DTL_ACTION.CN_N_ACTION_CODE = (int)TaskFlowAction.TaskEXComplete;
                     _TN_I_TASK_DTL_ACTION.CN_S_TASK_NO = _TN_AGV.TN_S_AGV_TASKNO;
                     _TN_I_TASK_DTL_ACTION.CN_N_ORDER = 0;
                     IProtocolAnalysis _IProtocolAnalysis = DataAccess.CreateProtocolAnalysis();
@@ -185,7 +185,7 @@ namespace Bridedex.iWCS.Business
                     foreach (TN_I_TASK_DTL _TN_I_TASK_DTL in taskDTLList)
                     {
                         CMMLog.Info("AGVExCompleteTask=="+ _TN_I_TASK_DTL.CN_S_TASK_NO+";"+ _TN_I_TASK_DTL.CN_N_ORDER);
-                        TN_I_TASK_DTL_ACTION task_DTL_ACTION = WorkFlowAction.GetActionNode(_TN_I_TASK_DTL.CN_S_TASK_NO, _TN_I_TASK_DTL.CN_N_ORDER, 0);
+                        TN_I_TASK_DTL_ACTION task_DTL_ACTION = WorkFlowAction.GetActionNode(_TN_I_TASK_DTL.CN_S_TASK_NO, _TN_I_TASK_DTL.CN_N_ORDER, (int)TaskFlowAction.NoneAction);
                         if (task_DTL_ACTION!=null&& task_DTL_ACTION.CN_S_PROGRAM_TYPE == "AGV")
                         {
                             CMMLog.Info("AGVExCompleteTask==22222222222");
@@ -205,13 +205,13 @@ namespace Bridedex.iWCS.Business
                                     CMMLog.Info("AGVExCompleteTask==3333333333333");
                                     if (se.code == 0 || se.code == 60050)//0是反馈成功，60050是AGV反馈任务不存在；
                                     {
-                                        _TN_I_TASK_DTL_ACTION.CN_N_ACTION_CODE = 10221;
+                                        _TN_I_TASK_DTL_ACTION.CN_N_ACTION_CODE = (int)TaskFlowAction.AGVTaskExSucceed;
                                         _IProtocolAnalysis.workflowToDeviceDriver(_TN_I_TASK_DTL_ACTION);
                                     }
                                 }
                                 catch (Exception ex)
                                 {
-                                    _TN_I_TASK_DTL_ACTION.CN_N_ACTION_CODE = 10222;
+                                    _TN_I_TASK_DTL_ACTION.CN_N_ACTION_CODE = (int)TaskFlowAction.AGVTaskExFaild;
                                     _IProtocolAnalysis.workflowToDeviceDriver(_TN_I_TASK_DTL_ACTION);
                                     CMMLog.Info("强制完成任务失败;参数=" + parameterAGV + ";异常信息=" + ex.Message);
                                 }
