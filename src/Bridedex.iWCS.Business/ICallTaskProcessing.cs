@@ -728,47 +728,40 @@ namespace Bridedex.iWCS.Business
                 {
                     query = Query.And(new IMongoQuery[]{
                      Query.EQ("CN_S_TASK_NO", main.CN_S_TASK_NO),
-                     Query.EQ("CN_N_ORDER", int.Parse(subFlowNo.ToString()))
+                     Query.EQ("CN_N_ORDER", int.Parse(subFlowNo))
                          });
                     UpdateBuilder update = Update.Set("CN_S_STATUS", formatStatus);
                     bool flag1 = MongoDBSingleton.Instance.Update<TN_I_TASK_DTL>(query, update);
 
                     bool flag2 = true;
-                    bool flag3 = true;
-                    bool flag4 = true;
 
-                    bool upResult = false;
-                    if (flag2)
+                    query = Query.And(new IMongoQuery[]{
+                        Query.EQ("CN_S_TASK_NO", main.CN_S_TASK_NO),
+                        Query.EQ("CN_N_ORDER", int.Parse(subFlowNo)+1)
+                     });
+                    TN_I_TASK_DTL subTask2 = FindOneSubTask(query);
+                    if (subTask2 == null)
                     {
-                        query = Query.And(new IMongoQuery[]{
-                            Query.EQ("CN_S_TASK_NO", main.CN_S_TASK_NO),
-                            Query.EQ("CN_N_ORDER", int.Parse(subFlowNo.ToString())+1)
-                         });
-                        TN_I_TASK_DTL subTask2 = FindOneSubTask(query);
-                        if (subTask2 == null)
-                        {
-                            query = Query.EQ("CN_S_TASK_NO", taskNo);
+                        query = Query.EQ("CN_S_TASK_NO", taskNo);
 
-                            update = Update.Set("CN_S_STATUS", "已完成").Set("CN_DT_END_WORKING", DateTime.Now.ToString());
-                            flag3 = MongoDBSingleton.Instance.Update<TN_I_TASK_MST>(query, update);
+                        update = Update.Set("CN_S_STATUS", "已完成").Set("CN_DT_END_WORKING", DateTime.Now.ToString());
+                        flag2 = MongoDBSingleton.Instance.Update<TN_I_TASK_MST>(query, update);
 
-                            flag4 = true;
-                            DeleteTask(taskNo);
+                        DeleteTask(taskNo);
 
-
-                        }
-                        else
-                        {
-                            if (subTask2.CN_N_STARTUP_COND == 1 && main.CN_S_TASK_MODEL == "工序模式")
-                            {
-                                upResult = CommTaskSubFlowWork(main, subTask2, (int)TaskFlowAction.TaskExecuting, "", "已推送", forkliftNo);
-                            }
-                        }
-
-
-                        flag = flag1 && flag2 && flag3 && flag4;
 
                     }
+                    else
+                    {
+                        if (subTask2.CN_N_STARTUP_COND == 1 && main.CN_S_TASK_MODEL == "工序模式")
+                        {
+                            CommTaskSubFlowWork(main, subTask2, (int)TaskFlowAction.TaskExecuting, "", "已推送", forkliftNo);
+                        }
+                    }
+
+
+                    flag = flag1 && flag2;
+
                 }
             }
             return flag;
