@@ -427,7 +427,6 @@ namespace Bridedex.iWCS.Business
                 UpdateBuilder update = Update.Set("CN_S_STATUS", "未执行");
                 bool flag1 = MongoDBSingleton.Instance.Update<TN_I_TASK_DTL>(query, update, UpdateFlags.Multi);
                 bool flag2 = MongoDBSingleton.Instance.Update<TN_I_TASK_MST>(query, update, UpdateFlags.None);
-                HardwareAccessObject hao = HardwareAccessHelper.Instance.GetEquipmentsHAO("AMS");
                 string reStr = flag1 && flag2 ? "激活成功" : "激活失败！可能原因：MongoDB 操作失败";
                 retModel.code = 0;
                 retModel.Data = reStr;
@@ -548,7 +547,7 @@ namespace Bridedex.iWCS.Business
                         if (hao != null)
                         {
                             string jsonStr = "{\"ForkliftNo\":\"" + forkliftNo + "\",\"TaskNo\":\"" + mainTask.CN_S_TASK_NO + "\",\"OrderIndex\":\"" + subItem.CN_N_ORDER.ToString() + "\",\"TaskStatus\":\"" + status + "\",\"Success\":\"true\",\"ErrorMsg\":\"\"}";
-                            string temp = hao._WebApiClientInstance.GetWebRequest(hao._WebApiClientInstance.WebApiUrl + "SetStatus?jsonData=" + jsonStr, "application/x-www-form-urlencoded");
+                            hao._WebApiClientInstance.GetWebRequest(hao._WebApiClientInstance.WebApiUrl + "SetStatus?jsonData=" + jsonStr, "application/x-www-form-urlencoded");
                             success++;
                         }
                     }
@@ -588,8 +587,7 @@ namespace Bridedex.iWCS.Business
             {
                 string jsonStr = Newtonsoft.Json.JsonConvert.SerializeObject(sendList);
 
-                bool falg1 = true;
-                if (list.Count == success && falg1)
+                if (list.Count == success)
                     ret = true;
             }
             return ret;
@@ -699,14 +697,9 @@ namespace Bridedex.iWCS.Business
                         string jsonStr = "{\"ForkliftNo\":\"" + forkliftNo + "\",\"TaskNo\":\"" + taskNo + "\",\"OrderIndex\":\"" + subFlowNo + "\",\"TaskStatus\":\"" + state + "\",\"Success\":\"true\",\"ErrorMsg\":\"\"}";
                         if (hao._WebApiClientInstance != null)
                         {
-                            string temp = hao._WebApiClientInstance.GetWebRequest(hao._WebApiClientInstance.WebApiUrl + "SetStatus?jsonData=" + jsonStr, "application/x-www-form-urlencoded");
-                            bool isSended = true;
-                            if (isSended)
-                            {
-                                UpdateBuilder update = Update.Set("CN_S_STATUS", formatStatus);
-                                bool flag1 = MongoDBSingleton.Instance.Update<TN_I_TASK_DTL>(query, update);
-                                flag = flag1;
-                            }
+                            hao._WebApiClientInstance.GetWebRequest(hao._WebApiClientInstance.WebApiUrl + "SetStatus?jsonData=" + jsonStr, "application/x-www-form-urlencoded");
+                            UpdateBuilder update = Update.Set("CN_S_STATUS", formatStatus);
+                            flag = MongoDBSingleton.Instance.Update<TN_I_TASK_DTL>(query, update);
                         }
                     }
                 }
@@ -958,7 +951,6 @@ namespace Bridedex.iWCS.Business
                 foreach (TN_I_TASK_DTL subTask in list)
                 {
                     Console.WriteLine("AGVExCompleteTask==" + subTask.CN_S_TASK_NO + ";" + subTask.CN_N_ORDER);
-                    TN_I_TASK_DTL_ACTION actionModel = new TN_I_TASK_DTL_ACTION() { CN_S_PROGRAM_TYPE = "AGV", CN_S_PROGRAM_CODE = "AGV" };
                     Console.WriteLine("AGVExCompleteTask");
                     //ORDERNO = “任务号_子任务序号”
                     string param = "<Req><Order " +

@@ -220,8 +220,6 @@ namespace Bridedex.iWCS.Business
                     }
                     se.code = 0;
                     se.Data = "";
-                    se.code = 0;
-                    se.Data = "";
                 }
                 else
                 {

@@ -109,8 +109,7 @@ namespace Bridedex.iWCS.Business
 
         public MongoTN_AB_STOCK_LOCATION GetLocationInfoTwo(string bitCode)
         {
-            IMongoQuery mq = null;
-            mq = Query.EQ("CN_S_LOCATION_CODE", bitCode);
+            IMongoQuery mq = Query.EQ("CN_S_LOCATION_CODE", bitCode);
             var data = MongoDBSingleton.Instance.FindOne<MongoTN_AB_STOCK_LOCATION>(mq,
                 typeof(MongoTN_AB_STOCK_LOCATION).Name);
             return data;
