@@ -467,10 +467,7 @@ namespace Bridedex.iWCS.Business
                         string message = string.Empty;
                         ret = AGVHelper.Instance.AGVXmlResult((string)result, out message);
                         CMMLog.Info("WCS To AGV下达任务状态=" + ret + "！下达数据=" + sb.ToString());
-                        if (ret != 0)
-                        {
-                        }
-                        else
+                        if (ret == 0)
                         {
                             //写下达任务成功记录到历史跟踪标，在子任务The2028事件处理，子状态改已推送，主任务状态到已推送
                             WorkFlowAction.TrackLog(outDTL.CN_S_TASK_NO, outDTL.CN_N_ORDER, 0, "已推送");
